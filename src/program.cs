@@ -578,7 +578,7 @@ namespace Modest.Executables.Moconv
             // original input document.
             if (parameters.Experiment != null)
             {
-                experiments = Experiment.Parse(outputToolchain.GetExperimentParameters(outputParams, model), new string[] { parameters.Experiment }, CultureInfo.InvariantCulture, errors.GetLocationErrorHandler(new DocumentLocation(model.OriginalDocument), outputToolchain.Id)).ToArray();
+                experiments = Experiment.Parse(outputToolchain.GetExperimentParameters(outputParams, model), new string[] { parameters.Experiment }, CultureInfo.InvariantCulture, errors.GetLocationErrorHandler(new DocumentLocation(model.OriginalDocument), outputToolchain.Id))?.ToArray();
             }
             else
             {
