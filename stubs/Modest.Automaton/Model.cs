@@ -1,5 +1,5 @@
-// Stand-in: a small working replacement for the Modest.Automaton plug-in, for the subset of
-// ../shared/DESIGN.md: the common model, JANI, the transformations and the expression module.
+// Stand-in: a small working replacement for the Modest.Automaton plug-in, for a subset: the
+// common model, JANI, the transformations and the expression module.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,5 @@
-// Stand-in: a small working replacement for the Modest.Uppaal plug-in, writing the UPPAAL subset
-// (.xml model, .q queries) of ../shared/DESIGN.md.
+// Stand-in: a small working replacement for the Modest.Uppaal plug-in, writing a UPPAAL subset
+// (.xml model, .q queries).
 using System;
 using System.Collections.Generic;
 using System.Linq;
